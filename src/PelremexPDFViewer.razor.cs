@@ -498,6 +498,9 @@ namespace Pelremex.Component.PDFViewer
         /// <returns>A task that represents the asynchronous render operation.</returns>
         private async Task RenderPresentationMode()
         {
+            // Inside an event handler the render that gives the canvas the new page's id waits for
+            // the first yield, so it reaches the browser before renderPage looks the canvas up.
+            await Task.Yield();
             await RenderPage($"{canvaBaseID}{pageNow}{id}", pageNow);
             StateHasChanged();
         }
@@ -823,7 +826,7 @@ namespace Pelremex.Component.PDFViewer
                 }
                 else
                 {
-                    builder.AddMarkupContent(9, "<div class=\"aui-pdfv-loader-container\"><div class=\"aui-pdfv-loader\"></div></div>");
+                    builder.AddMarkupContent(9, $"<div class=\"aui-pdfv-loader-container\"><div class=\"aui-pdfv-loader {IconLoad}\"></div></div>");
                 }
                 builder.CloseElement();
             }
@@ -1037,6 +1040,8 @@ namespace Pelremex.Component.PDFViewer
             builder.AddAttribute(4, "value", BindConverter.FormatValue(inputPageNow));
             builder.AddAttribute(5, editable ? "oninput" : "onchange", EventCallback.Factory.CreateBinder(this, (int? value) => inputPageNow = value, inputPageNow));
             builder.SetUpdatesAttributeName("value");
+            // Keys typed in the input stay in it: Enter must not reach the container's HandleKeyDown.
+            builder.AddEventStopPropagationAttribute(6, "onkeydown", true);
             builder.CloseElement();
             builder.CloseRegion();
         }
@@ -1057,7 +1062,7 @@ namespace Pelremex.Component.PDFViewer
             }
             else
             {
-                builder.AddAttribute(3, "class", disabledClass);
+                builder.AddAttribute(1, "class", disabledClass);
             }
             builder.CloseElement();
             builder.CloseRegion();
