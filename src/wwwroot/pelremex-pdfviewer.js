@@ -33,7 +33,7 @@
 
     async function drawPage(canvas, pageNumber, scale, deg, signature) {
         var doc = documents[signature];
-        if (!canvas || !doc || !(pageNumber >= 1 && pageNumber <= doc.numPages)) {
+        if (!canvas || !doc) {
             return;
         }
         var page = await doc.getPage(pageNumber);
@@ -190,9 +190,7 @@
         var link = document.createElement("a");
         link.href = URL.createObjectURL(new Blob([bytes], { type: "application/pdf" }));
         link.download = fileName;
-        document.body.appendChild(link);
         link.click();
-        link.remove();
         setTimeout(function () { URL.revokeObjectURL(link.href); }, 0);
     };
 })();
