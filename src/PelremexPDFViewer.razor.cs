@@ -945,6 +945,11 @@ namespace Pelremex.Component.PDFViewer
         private void BuildModernOptions(RenderTreeBuilder builder, int sequence)
         {
             builder.OpenRegion(sequence);
+            // The bar carries the options id, so RenderViewerLayout measures its height as it
+            // does for the traditional bar.
+            builder.OpenElement(18, "div");
+            builder.AddAttribute(19, "id", optionsId);
+            builder.AddAttribute(20, "class", "apdf-viewer-options");
 
             if (EnableDownload)
             {
@@ -1001,6 +1006,7 @@ namespace Pelremex.Component.PDFViewer
                 builder.CloseElement();
             }
 
+            builder.CloseElement();
             builder.CloseRegion();
         }
 

@@ -303,9 +303,11 @@ namespace Pelremex.Component.PDFViewer.Tests
             Assert.Single(traditional.FindAll(".pelremex-pdf-viewer-options"));
             Assert.Contains("apdfvc-outline", traditional.Find(".pelremex-pdf-viewer-container").ClassName);
 
+            JSInterop.Setup<int>("getHeightBySelectorPDF", _ => true).SetResult(44);
             var modern = RenderViewer();
             Assert.Empty(modern.FindAll(".pelremex-pdf-viewer-options"));
-            Assert.Single(modern.FindAll(".apdf-viewer-center-cont"));
+            Assert.Single(modern.Find((string)LastCall("getHeightBySelectorPDF")[0]).QuerySelectorAll(".apdf-viewer-center-cont"));
+            modern.WaitForAssertion(() => Assert.Equal("height:calc(100% - 44px);", modern.Find(".pelremex-pdf-viewer-body").GetAttribute("style")));
             Assert.DoesNotContain("apdfvc-outline", modern.Find(".pelremex-pdf-viewer-container").ClassName);
         }
 
