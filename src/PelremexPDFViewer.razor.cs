@@ -39,7 +39,7 @@ namespace Pelremex.Component.PDFViewer
         [Parameter] public EventCallback<float> OnScaleChange { get; set; }
         [Parameter] public EventCallback<int> OnDegChange { get; set; }
         [Inject] private HttpClient _http { get; set; }
-        [Inject] private Microsoft.JSInterop.IJSRuntime JSRuntime { get; set; }
+        [Inject] private IJSRuntime JSRuntime { get; set; }
         private bool load = true;
         private string heightBody = "100%";
         private float originScale = 1.5f;
@@ -82,7 +82,6 @@ namespace Pelremex.Component.PDFViewer
         private int lastPdfBytesLength;
         private string lastPdfBytesHash;
         //---------------------------------------------------------
-        // File: PelremexPDFViewer.razor.cs
 
         /// <summary>
         /// Initializes the component by generating unique identifiers and selectors for elements.
@@ -177,7 +176,7 @@ namespace Pelremex.Component.PDFViewer
                 return $"bytes:{GetPdfBytesHash()}";
             if (!string.IsNullOrEmpty(PdfUrlOrPath))
                 return $"url:{Signature}|{PdfUrlOrPath}";
-            return $"none";
+            return "none";
         }
 
         private string GetPdfBytesHash()
@@ -474,7 +473,7 @@ namespace Pelremex.Component.PDFViewer
                 // "report.pdf.pdf".
                 var nameDownload = string.IsNullOrEmpty(DocumentNameToDownload) ? $"DOC ({dateNow.Year}-{dateNow.Month}-{dateNow.Day})" : DocumentNameToDownload;
                 // The file content is passed to JS as a Base64 string.
-                await JSRuntime.InvokeAsync<object>("saveAsFileDoc", nameDownload + ".pdf", Convert.ToBase64String(documentFile));
+                await JSRuntime.InvokeVoidAsync("saveAsFileDoc", nameDownload + ".pdf", Convert.ToBase64String(documentFile));
             }
         }
         /// <summary>
@@ -565,8 +564,7 @@ namespace Pelremex.Component.PDFViewer
         {
             // This must run after LoadPdf. The current page is reset to 1, or to 0 when the
             // document reports no pages.
-            var expression = await JSRuntime.InvokeAsync<int>("getTotalPages", Signature);
-            totalPages = expression;
+            totalPages = await JSRuntime.InvokeAsync<int>("getTotalPages", Signature);
             var newPageValue = totalPages > 0 ? 1 : 0;
             UpdatePageNowValue(newPageValue);
             StateHasChanged();
@@ -799,7 +797,6 @@ namespace Pelremex.Component.PDFViewer
             observerRef = null;
             fullScreenRef?.Dispose();
             fullScreenRef = null;
-            await Task.CompletedTask;
         }
 
         /// <summary>
