@@ -44,10 +44,12 @@ namespace Pelremex.Component.PDFViewer.Tests
 
         /// <summary>
         /// Renders a viewer of PdfBytes, or of url when one is given, with the callbacks recorded, and
-        /// waits until it has loaded.
+        /// waits until its first render's work, which ends by registering the full-screen listener, is done.
+        /// A click dispatched while that work still runs would only be queued behind it.
         /// </summary>
         private IRenderedComponent<PelremexPDFViewer> RenderViewer(Action<ComponentParameterCollectionBuilder<PelremexPDFViewer>> parameters = null, string url = null)
         {
+            var registered = JSInterop.Invocations["registerFullScreenListener"].Count;
             var cut = Render<PelremexPDFViewer>(p =>
             {
                 p.Add(v => v.PdfBytes, url == null ? PdfBytes : null)
@@ -57,7 +59,9 @@ namespace Pelremex.Component.PDFViewer.Tests
                     .Add(v => v.OnDegChange, deg => degs.Add(deg));
                 parameters?.Invoke(p);
             });
-            cut.WaitForAssertion(() => Assert.Empty(cut.FindAll(".cont-load")));
+            // No render follows that call, so it is polled for rather than waited for with WaitForAssertion.
+            Assert.True(SpinWait.SpinUntil(() => JSInterop.Invocations["registerFullScreenListener"].Count > registered, TimeSpan.FromSeconds(5)));
+            cut.InvokeAsync(() => { }).Wait();
             return cut;
         }
 
