@@ -272,10 +272,6 @@ namespace Pelremex.Component.PDFViewer
             });
         }
 
-        private Task RestarZoom()
-        {
-            return ResetZoom();
-        }
         /// <summary>
         /// Restablece el nivel de zoom actual al valor original y aplica el cambio visualmente.
         /// </summary>
@@ -325,12 +321,12 @@ namespace Pelremex.Component.PDFViewer
         /// <summary>
         /// Navigates to the next or previous page based on the specified direction asynchronously.
         /// </summary>
-        /// <param name="positicon">The direction to navigate. A positive value moves to the next page; a negative value moves to the previous
+        /// <param name="position">The direction to navigate. A positive value moves to the next page; a negative value moves to the previous
         /// page.</param>
         /// <returns>A task that represents the asynchronous navigation operation.</returns>
-        private Task NextBackPage(int positicon)
+        private Task NextBackPage(int position)
         {
-            return ChangePage(positicon);
+            return ChangePage(position);
         }
         /// <summary>
         /// Moves to a different page relative to the current page in the paginated view.
@@ -1016,7 +1012,7 @@ namespace Pelremex.Component.PDFViewer
             // The minus icon is disabled at the 0.25 floor and plus at 10. Reset is enabled only
             // while the zoom differs from originScale.
             BuildIconButton(builder, 0, "pelremex-minus-1", "pelremex-minus-1 dishable", Scale > 0.25, () => Zoom(-0.25f));
-            BuildIconButton(builder, 1, "pelremex-divide", "pelremex-divide dishable", Scale != originScale, RestarZoom);
+            BuildIconButton(builder, 1, "pelremex-divide", "pelremex-divide dishable", Scale != originScale, ResetZoom);
             BuildIconButton(builder, 2, "pelremex-plus-1", "pelremex-plus-1 dishable", Scale < 10f, () => Zoom(0.25f));
             builder.CloseRegion();
         }
