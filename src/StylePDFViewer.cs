@@ -6,7 +6,7 @@ namespace Pelremex.Component.PDFViewer
     public enum StylePDFViewer
     {
         /// <summary>
-        /// Controls laid over the top of the body, without a wrapper.
+        /// A bar with download, a centred navigation and zoom group, full screen, rotation and pagination.
         /// </summary>
         Modern,
         /// <summary>
