@@ -311,7 +311,7 @@ namespace Pelremex.Component.PDFViewer.Tests
             var modern = RenderViewer();
             Assert.Empty(modern.FindAll(".pelremex-pdf-viewer-options"));
             Assert.Single(modern.Find((string)LastCall("getHeightBySelectorPDF")[0]).QuerySelectorAll(".apdf-viewer-center-cont"));
-            modern.WaitForAssertion(() => Assert.Equal("height:calc(100% - 44px);", modern.Find(".pelremex-pdf-viewer-body").GetAttribute("style")));
+            Assert.Equal("height:calc(100% - 44px);", modern.Find(".pelremex-pdf-viewer-body").GetAttribute("style"));
             Assert.DoesNotContain("apdfvc-outline", modern.Find(".pelremex-pdf-viewer-container").ClassName);
         }
 
